@@ -37,7 +37,7 @@ namespace HxDiskApp
         public const int QueryTaxCode = 11;
 
         //查询企业名
-        public const int QueryName = 11;
+        public const int QueryName = 12;
     }
 
     public class BaseInfo

@@ -45,6 +45,13 @@ namespace HxDiskApp
                         return strDetailResult;
                     }
                 }
+                else if (baseIno.operate == OperateType.InitInvoiceMessage)
+                {
+                    if (HxHelper.InitInvoiceMessage())
+                    {
+                        baseResult.WriteSucceed();
+                    }
+                }
                 else if (baseIno.operate == OperateType.QueryTaxCardNumber)
                 {
                     string data = HxHelper.GetTaxCardNumber();
