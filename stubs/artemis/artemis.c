@@ -187,13 +187,15 @@ static void set_prompt(const char *tcd, const char *msg)
 void *AisinoBusiness(unsigned code, const char *input, char *out)
 {
     char fplxdm[64] = "", fphm[32], tcd[64], msg[1024];
-    int held = json_str(input, "fplxdm", fplxdm, sizeof fplxdm) && strcmp(fplxdm, disk[FPLXDM]) == 0;
-    int pairs = 0;
+    int held, pairs = 0;
 
-    snprintf(fphm, sizeof fphm, "%0*ld", fphm_width, next_fphm);
-    if (!logged_in)
+    if (!logged_in) {  /* logged in means the disk has been read */
         fail(out, 10001, "开票软件未登录");
-    else if (code == 0x0304)
+        return out;
+    }
+    held = json_str(input, "fplxdm", fplxdm, sizeof fplxdm) && strcmp(fplxdm, disk[FPLXDM]) == 0;
+    snprintf(fphm, sizeof fphm, "%0*ld", fphm_width, next_fphm);
+    if (code == 0x0304)
         sprintf(put_invoice(out, fplxdm, held ? disk[FPDM] : "", held ? fphm : ""), ",\"count\":\"%ld\"}}",
                 held ? count_left : 0);
     else if (code == 0x0203 && !held)
