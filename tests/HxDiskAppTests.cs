@@ -50,7 +50,8 @@ public class HxDiskAppTests
             Process = Start(disk ?? ShippedDisk, Port.ToString(), diskPassword ?? Disk("diskpassword"), Disk("keypassword"));
         }
 
-        public JObject Ask(string request)
+        // Sends the request's parts with a pause between them.
+        public JObject Ask(params string[] request)
         {
             for (DateTime deadline = DateTime.Now.AddSeconds(20); ; Thread.Sleep(200))
             {
@@ -58,7 +59,11 @@ public class HxDiskAppTests
                 {
                     using var client = new TcpClient("127.0.0.1", Port);
                     NetworkStream stream = client.GetStream();
-                    stream.Write(Encoding.UTF8.GetBytes(request));
+                    for (int i = 0; i < request.Length; i++)
+                    {
+                        if (i > 0) Thread.Sleep(300);
+                        stream.Write(Encoding.UTF8.GetBytes(request[i]));
+                    }
                     byte[] buffer = new byte[65536];
                     return JObject.Parse(Encoding.UTF8.GetString(buffer, 0, stream.Read(buffer)));
                 }
@@ -77,10 +82,12 @@ public class HxDiskAppTests
             }
         }
 
+        // Sends the invoice in two parts, as a large one arrives.
         public JObject Invoice(string queueId)
         {
             string invoice = "{\"fplxdm\":\"" + Disk("fplxdm") + "\",\"gfmc\":\"购方\"}";
-            JObject answer = Ask(JsonConvert.SerializeObject(new { operate = 1, queueId, data = invoice }));
+            string request = JsonConvert.SerializeObject(new { operate = 1, queueId, data = invoice });
+            JObject answer = Ask(request.Substring(0, 40), request.Substring(40));
             return JObject.Parse((string)answer["data"]);
         }
 

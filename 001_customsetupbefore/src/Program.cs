@@ -26,8 +26,17 @@ namespace custom_setup_before
             // "invoice" is returned, including other users' copies.
             procBySname = System.Diagnostics.Process.GetProcessesByName("invoice");
 
+            // A copy that exits first or denies access is skipped, and the rest are still ended.
             foreach (System.Diagnostics.Process proc in procBySname)
-                proc.Kill();
+            {
+                try
+                {
+                    proc.Kill();
+                }
+                catch (Exception)
+                {
+                }
+            }
         }
     }
 }

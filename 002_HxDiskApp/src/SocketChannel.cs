@@ -56,16 +56,24 @@ namespace HxDiskApp
         {
             try
             {
-                Socket socketSend = o as Socket;
+                using Socket socketSend = o as Socket;
+                byte[] buffer = new byte[3 * 1024 * 1024];
+                int received = 0;
                 while (true)
                 {
-                    byte[] buffer = new byte[3 * 1024 * 1024];
-                    int length = socketSend.Receive(buffer);
+                    int length = socketSend.Receive(buffer, received, buffer.Length - received, SocketFlags.None);
                     if (length == 0)
                     {
                         break;
                     }
-                    string msg = Encoding.UTF8.GetString(buffer, 0, length);
+                    received += length;
+                    string msg = Encoding.UTF8.GetString(buffer, 0, received);
+                    //一条请求可能分几次收到，收齐一个完整的 JSON 再处理
+                    if (!IsWholeJson(msg))
+                    {
+                        continue;
+                    }
+                    received = 0;
                     ShowMsg(socketSend.RemoteEndPoint + ":" + msg);
 
                     string resultStr = HxHelper.DealCmd(msg);
@@ -85,6 +93,43 @@ namespace HxDiskApp
         {
             byte[] buffer = Encoding.UTF8.GetBytes(str);
             socket.Send(buffer);
+        }
+
+        /// <summary>
+        /// 括号都已闭合（字符串里的不算）
+        /// </summary>
+        private static bool IsWholeJson(string msg)
+        {
+            int depth = 0;
+            bool inString = false;
+            for (int i = 0; i < msg.Length; i++)
+            {
+                char c = msg[i];
+                if (inString)
+                {
+                    if (c == '\\')
+                    {
+                        i++;
+                    }
+                    else if (c == '"')
+                    {
+                        inString = false;
+                    }
+                }
+                else if (c == '"')
+                {
+                    inString = true;
+                }
+                else if (c == '{' || c == '[')
+                {
+                    depth++;
+                }
+                else if (c == '}' || c == ']')
+                {
+                    depth--;
+                }
+            }
+            return depth <= 0 && !inString;
         }
 
         public static void ShowMsg(string msg)
