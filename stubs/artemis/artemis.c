@@ -1,6 +1,6 @@
 /*
  * Stand-in for artemis.dll, the native library of the tax-invoicing software that HxDiskApp
- * drives (002_HxDiskApp/src/HxCom.cs). The software and its tax disk can't be had here: this
+ * drives (HxDiskApp/src/HxCom.cs). The software and its tax disk can't be had here: this
  * plays the software with one tax disk in it. The disk's values come from the key=value file
  * named by the environment variable ARTEMIS_DISK (stubs/artemis/disk.txt). Only what HxCom
  * calls: CreateObj, whose object holds a table of seven functions, and AisinoBusiness.
